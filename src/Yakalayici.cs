@@ -116,7 +116,7 @@ sealed partial class Yakalayici : IDisposable
         var tur = kart is not null
             ? DriverType.Unknown
             : DriverType.Hardware;
-        D3D11.D3D11CreateDevice(kart, tur, DeviceCreationFlags.BgraSupport, dizi, out var cihaz, out var baglam)
+        D3D11.D3D11CreateDevice(kart, tur, DeviceCreationFlags.BgraSupport, dizi, out ID3D11Device cihaz, out ID3D11DeviceContext baglam)
             .CheckError();
         kart?.Dispose();
         return (cihaz, baglam);
@@ -269,7 +269,7 @@ sealed partial class Yakalayici : IDisposable
             // process and then closed here.
             using var paylasim = doku.QueryInterface<IDXGIResource1>();
             var tutamac = paylasim.CreateSharedHandle(null,
-                SharedResourceFlags.Read | SharedResourceFlags.Write, null);
+                Vortice.DXGI.SharedResourceFlags.Read | Vortice.DXGI.SharedResourceFlags.Write, null);
             if (!Yerli.DuplicateHandle(Yerli.GetCurrentProcess(), tutamac, _hedefSurec, out var hedef, 0,
                     false, 0x00000002 /*SAME_ACCESS*/))
                 throw new InvalidOperationException("doku kabuğa verilemedi");
