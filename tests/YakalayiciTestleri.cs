@@ -111,7 +111,7 @@ public sealed class YakalayiciTestleri
     public void Bosta_son_kare_daha_gec_damgayla_yinelenir()
     {
         using var p = new Pencere("200 100");
-        var f = p.Bekle(s => Ile(s, "F ").Length == 2).Where(s => s.StartsWith("F ")).Select(x => long.Parse(x.Split(' ')[3])).ToArray();
+        var f = Ile(p.Bekle(s => Ile(s, "F ").Length == 2), "F ").Select(x => long.Parse(x.Split(' ')[3])).ToArray();
         Assert.Equal(2, f.Length);
         Assert.InRange(f[1] - f[0], 900_000, 2_000_000);
     }
