@@ -272,7 +272,10 @@ sealed partial class Yakalayici : IDisposable
                 Vortice.DXGI.SharedResourceFlags.Read | Vortice.DXGI.SharedResourceFlags.Write, null);
             if (!Yerli.DuplicateHandle(Yerli.GetCurrentProcess(), tutamac, _hedefSurec, out var hedef, 0,
                     false, 0x00000002 /*SAME_ACCESS*/))
+            {
+                Yerli.CloseHandle(tutamac);
                 throw new InvalidOperationException("doku kabuğa verilemedi");
+            }
             Yerli.CloseHandle(tutamac);
             _hedefHandle[i] = hedef;
             _bos[i] = true;
@@ -291,8 +294,8 @@ sealed partial class Yakalayici : IDisposable
                 {
                     // If Dispose already took this group, it has closed these handles and they
                     // must not be closed twice.
-                    lock (_kilit) { if (!_eskiHandle.Remove(eski)) return; }
-                    HandleKapat(eski);
+                    // Closed under the lock, so Dispose cannot close the process handle meanwhile.
+                    lock (_kilit) { if (_eskiHandle.Remove(eski)) HandleKapat(eski); }
                 });
         }
     }
@@ -330,6 +333,7 @@ sealed partial class Yakalayici : IDisposable
         HandleKapat(_hedefHandle);
         _olcek?.Dispose();
         foreach (var t in _halka) t?.Dispose();
+        _winrtCihaz.Dispose();
         _baglam.Dispose();
         _cihaz.Dispose();
         // Closed last, because HandleKapat needs this process handle.
