@@ -270,13 +270,10 @@ sealed partial class Yakalayici : IDisposable
             using var paylasim = doku.QueryInterface<IDXGIResource1>();
             var tutamac = paylasim.CreateSharedHandle(null,
                 Vortice.DXGI.SharedResourceFlags.Read | Vortice.DXGI.SharedResourceFlags.Write, null);
-            if (!Yerli.DuplicateHandle(Yerli.GetCurrentProcess(), tutamac, _hedefSurec, out var hedef, 0,
-                    false, 0x00000002 /*SAME_ACCESS*/))
-            {
-                Yerli.CloseHandle(tutamac);
-                throw new InvalidOperationException("doku kabuğa verilemedi");
-            }
+            var verildi = Yerli.DuplicateHandle(Yerli.GetCurrentProcess(), tutamac, _hedefSurec, out var hedef, 0,
+                    false, 0x00000002 /*SAME_ACCESS*/);
             Yerli.CloseHandle(tutamac);
+            if (!verildi) throw new InvalidOperationException("doku kabuğa verilemedi");
             _hedefHandle[i] = hedef;
             _bos[i] = true;
             // T line: generation, slot, handle value in the target process in hex, width, height.
