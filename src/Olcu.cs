@@ -37,12 +37,12 @@ static class Boyut
 /// </summary>
 static class Hiz
 {
-    public static bool KareAlinsinMi(long damga, ref long radar, long aralik)
+    public static bool KareAlinsinMi(long damga, ref long sonraki, long aralik)
     {
         // At 16666 µs and an expected time of 16666, stamps before 12500 are dropped.
-        if (damga < radar - aralik / 4) return false;
+        if (damga < sonraki - aralik / 4) return false;
         // Stamps 0 and then 16666 move the expected time to 16666 and then 33332.
-        radar = Math.Max(radar + aralik, damga + aralik / 2);
+        sonraki = Math.Max(sonraki + aralik, damga + aralik / 2);
         return true;
     }
 }

@@ -23,11 +23,11 @@ public class OlcuTestleri
     [Fact]
     public void KareAlinsinMi_erken_kareyi_atar_beklenen_zamani_ilerletir()
     {
-        long radar = 0;
-        Assert.True(Hiz.KareAlinsinMi(0, ref radar, 16666));
-        Assert.Equal(16666, radar);
-        Assert.False(Hiz.KareAlinsinMi(12499, ref radar, 16666));
-        Assert.True(Hiz.KareAlinsinMi(12500, ref radar, 16666));
-        Assert.Equal(33332, radar);
+        long sonraki = 0;
+        Assert.True(Hiz.KareAlinsinMi(0, ref sonraki, 16666));
+        Assert.Equal(16666, sonraki);
+        Assert.False(Hiz.KareAlinsinMi(12499, ref sonraki, 16666));
+        Assert.True(Hiz.KareAlinsinMi(12500, ref sonraki, 16666));
+        Assert.Equal(33332, sonraki);
     }
 }
