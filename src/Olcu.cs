@@ -17,14 +17,14 @@ static class Boyut
     /// A zero box dimension disables shrinking. For example, 3840×2160 into 1920×1080 gives
     /// 1920×1080, and 1001×501 with no box gives 1000×500.
     /// </summary>
-    public static (int G, int Y) Sigdir(int g, int y, int k, int v)
+    public static (int G, int Y) Sigdir(int g, int y, int kutuGen, int kutuYuk)
     {
         double o = 1;
-        if (k > 0 && v > 0) o = Math.Min(1d, Math.Min((double)k / g, (double)v / y));
+        if (kutuGen > 0 && kutuYuk > 0) o = Math.Min(1d, Math.Min((double)kutuGen / g, (double)kutuYuk / y));
         // boyutlar çift ve en az 2 piksel
         var ng = Math.Max(2, (int)Math.Round(g * o) & ~1);
-        var nh = Math.Max(2, (int)Math.Round(y * o) & ~1);
-        return (ng, nh);
+        var ny = Math.Max(2, (int)Math.Round(y * o) & ~1);
+        return (ng, ny);
     }
 
     /// <summary>İki boyut her eksende en çok 8 piksel farklıysa aynı sayılır.</summary>
