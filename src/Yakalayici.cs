@@ -86,9 +86,9 @@ sealed partial class Yakalayici : IDisposable
 
         (_cihaz, _baglam) = CihazKur(adaptor);
         using var dxgi = _cihaz.QueryInterface<IDXGIDevice>();
-        Marshal.ThrowExceptionForHR(Yerli.CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer, out var root));
-        _winrtCihaz = MarshalInterface<IDirect3DDevice>.FromAbi(root);
-        Marshal.Release(root);
+        Marshal.ThrowExceptionForHR(Yerli.CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer, out var abi));
+        _winrtCihaz = MarshalInterface<IDirect3DDevice>.FromAbi(abi);
+        Marshal.Release(abi);
         _kaynak = kaynak;
         _oge = OgeOlustur(kaynak);
         _oge.Closed += (_, _) => Bitir("kapandi");
@@ -97,7 +97,7 @@ sealed partial class Yakalayici : IDisposable
     // Kart verilmişse üretici ve aygıt kimliğiyle aranır; bulunamazsa varsayılan donanım kullanılır.
     static (ID3D11Device, ID3D11DeviceContext) CihazKur(Adaptor? adaptor)
     {
-        var dizi = new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 };
+        var seviyeler = new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 };
         IDXGIAdapter1? kart = null;
         if (adaptor is not null)
             using (var fabrika = DXGI.CreateDXGIFactory1<IDXGIFactory1>())
@@ -116,7 +116,7 @@ sealed partial class Yakalayici : IDisposable
         var tur = kart is not null
             ? DriverType.Unknown
             : DriverType.Hardware;
-        D3D11.D3D11CreateDevice(kart, tur, DeviceCreationFlags.BgraSupport, dizi, out ID3D11Device cihaz, out ID3D11DeviceContext baglam)
+        D3D11.D3D11CreateDevice(kart, tur, DeviceCreationFlags.BgraSupport, seviyeler, out ID3D11Device cihaz, out ID3D11DeviceContext baglam)
             .CheckError();
         kart?.Dispose();
         return (cihaz, baglam);

@@ -44,7 +44,7 @@ static class Yerli
     [DllImport("kernel32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool DuplicateHandle(
-        nint kaynak, nint tutamac, nint hedef, out nint nhandle,
+        nint kaynak, nint tutamac, nint hedef, out nint yeniTutamac,
         uint yetki, [MarshalAs(UnmanagedType.Bool)] bool miras, uint ayar);
 
     [DllImport("kernel32.dll")]
